@@ -21,7 +21,7 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
     {
         private readonly ApiInfo _apiInfo;
         public readonly JsonSerializerSettings jsetting;
-        private readonly string URL = "https://openapi.aikucun.com/route/rest";
+        private readonly string URL = Commons.Common.GetSettingsValue(ConfigSettingsEnums.AIKUCUN_API_URL, "https://openapi.aikucun.com/route/rest");
         public ApiEncryptClient(ApiInfo apiInfo)
         {
             _apiInfo = apiInfo;
