@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using System;
 
 namespace Torvoza.Kingshop.Commons
 {
@@ -23,7 +24,7 @@ namespace Torvoza.Kingshop.Commons
         /// </summary>
         public static bool ToBool(string value)
         {
-            return value == "1" || string.Equals(value, "true", System.StringComparison.OrdinalIgnoreCase);
+            return value == "1" || string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
         }
     }
 }
