@@ -42,9 +42,8 @@ namespace AiKuCunOpenApi
         /// </summary>
         public static string Encrypt(string secret, string text)
         {
-            using (var aes = Aes.Create())
+            using (var aes = CreateAes(secret))
             {
-                aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(secret));
                 return Convert.ToBase64String(aes.IV.Concat(aes.EncryptCbc(Encoding.UTF8.GetBytes(text), aes.IV)).ToArray());
             }
         }
@@ -55,14 +54,19 @@ namespace AiKuCunOpenApi
         {
             return Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(value)));
         }
+        private static Aes CreateAes(string secret)
+        {
+            var aes = Aes.Create();
+            aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(secret));
+            return aes;
+        }
         private static string Decrypt(string secret, string cipherText)
         {
             try
             {
                 byte[] data = Convert.FromBase64String(cipherText);
-                using (var aes = Aes.Create())
+                using (var aes = CreateAes(secret))
                 {
-                    aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(secret));
                     return Encoding.UTF8.GetString(aes.DecryptCbc(data.AsSpan(16), data.AsSpan(0, 16)));
                 }
             }
