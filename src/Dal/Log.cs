@@ -14,11 +14,12 @@ namespace Torvoza.Common.Dal
         public void SaveLog(string title, string message)
         {
             string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log");
+            DateTime now = DateTime.Now;
             lock (Instance)
             {
                 Directory.CreateDirectory(folder);
-                File.AppendAllText(Path.Combine(folder, DateTime.Now.ToString("yyyy-MM-dd") + ".log"),
-                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + title + Environment.NewLine + message + Environment.NewLine);
+                File.AppendAllText(Path.Combine(folder, now.ToString("yyyy-MM-dd") + ".log"),
+                    now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + title + Environment.NewLine + message + Environment.NewLine);
             }
         }
         public void SaveLog(string title, Exception ex)
