@@ -26,7 +26,7 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
         {
             _apiInfo = apiInfo;
             // Serializer settings that leave out null members. CallApi does not use them; it
-            // serializes through UstomConvert.
+            // serializes through CustomConvert.
             jsetting = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
         }
         public JArray BatchDecrypt(List<orderSensitiveInfo> orderInfos, Guid guid)
@@ -52,7 +52,7 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
             }
             // This JSON is built before the call so that it can be written to the log and the
             // per-call record even when the request throws.
-            string jsonInfos = UstomConvert.ToJson(cipherInfos);
+            string jsonInfos = CustomConvert.ToJson(cipherInfos);
             string res = string.Empty;
             try
             {
@@ -80,12 +80,12 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
                 }
                 // If the response cannot be parsed, the exception lands in the catch below, which
                 // logs it and returns null.
-                var returnData = UstomConvert.JsonToAnonymousType(res, new { code = "", success = false, data = new JArray() });
+                var returnData = CustomConvert.JsonToAnonymousType(res, new { code = "", success = false, data = new JArray() });
                 if (returnData.success)
                 {
                     // Successful calls are logged only when SYSTEM_IS_LOG is set. Failed calls
                     // further down are always logged.
-                    if (UstomConvert.ToBool(Commons.Common.GetSettingsValue(ConfigSettingsEnums.SYSTEM_IS_LOG, "")))
+                    if (CustomConvert.ToBool(Commons.Common.GetSettingsValue(ConfigSettingsEnums.SYSTEM_IS_LOG, "")))
                         Log.Instance.SaveLog(URL, method + Environment.NewLine + jsonInfos + Environment.NewLine + res);
                     return returnData.data;
                 }
@@ -128,7 +128,7 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].KeyWordByText))
                     plainTextList.Add(new { orderChannel = orderChannel, plainText = orderInfos[i].KeyWordByText, fieldType = 2 });
             }
-            string jsonInfos = UstomConvert.ToJson(plainTextList);
+            string jsonInfos = CustomConvert.ToJson(plainTextList);
             string res = string.Empty;
             try
             {
@@ -137,10 +137,10 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
                         {"plainTextList",plainTextList} 
                     };
                 res = CallApi(method, param, false);
-                var returnData = UstomConvert.JsonToAnonymousType(res, new { code = "", success = false, data = new JArray() });
+                var returnData = CustomConvert.JsonToAnonymousType(res, new { code = "", success = false, data = new JArray() });
                 if (returnData.success)
                 {
-                    if (UstomConvert.ToBool(Commons.Common.GetSettingsValue(ConfigSettingsEnums.SYSTEM_IS_LOG, "")))
+                    if (CustomConvert.ToBool(Commons.Common.GetSettingsValue(ConfigSettingsEnums.SYSTEM_IS_LOG, "")))
                         Log.Instance.SaveLog(URL, method + Environment.NewLine + jsonInfos + Environment.NewLine + res);
                     return returnData.data;
                 }
@@ -199,7 +199,7 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
             }
             else
             {
-                sysParams.Add("body", UstomConvert.ToJson(apiParams));
+                sysParams.Add("body", CustomConvert.ToJson(apiParams));
             }
             // The sign is computed while appsecret is still in the set. It is added only after
             // hashing, so it never covers itself.
@@ -243,7 +243,7 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
                 // The value 10000 is passed as the timeout to the HTTP helper.
                 result = Commons.Common.PostHttpResponse(requestUrl, reqBody, 10000);
             }
-            if (UstomConvert.ToBool(Commons.Common.GetSettingsValue(ConfigSettingsEnums.SYSTEM_IS_LOG, "")))
+            if (CustomConvert.ToBool(Commons.Common.GetSettingsValue(ConfigSettingsEnums.SYSTEM_IS_LOG, "")))
                 Log.Instance.SaveLog("爱库存-" + method, sb.ToString() + Environment.NewLine + reqBody + Environment.NewLine + result);
             return result;
         }

@@ -23,9 +23,9 @@ namespace OrderDecryptExample
             SingleInstanceVariable.ApiLogs.Add(apiLog);
 
             var decrypted = orderDecrypt.DecryptValue(orders, guid);
-            Console.WriteLine(UstomConvert.ToJson(decrypted));
-            Console.WriteLine(UstomConvert.ToJson(apiLog));
-            Console.WriteLine(UstomConvert.ToJson(orderDecrypt.SearchValue(args[1], decrypted)));
+            Console.WriteLine(CustomConvert.ToJson(decrypted));
+            Console.WriteLine(CustomConvert.ToJson(apiLog));
+            Console.WriteLine(CustomConvert.ToJson(orderDecrypt.SearchValue(args[1], decrypted)));
         }
     }
 }

@@ -6,7 +6,7 @@ namespace Torvoza.Kingshop.Commons
     /// <summary>
     /// JSON and setting conversions.
     /// </summary>
-    public class UstomConvert
+    public class CustomConvert
     {
         public static string ToJson(object value)
         {
