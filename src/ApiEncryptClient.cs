@@ -63,10 +63,10 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
                 res = CallApi(method, param, false);
                 // Updates the matching entry in the shared API log for this guid. IsSuccess stays
                 // false here; DecryptValue sets it to true only after data comes back.
-                var modelList = SingleInstanceVariable.ApiLogs.FirstOrDefault(s => s.ID == SingleInstanceVariable.ApiGuID);
-                if (modelList != null && modelList.Parameter != null)
+                var apiLog = SingleInstanceVariable.ApiLogs.FirstOrDefault(s => s.ID == SingleInstanceVariable.ApiGuID);
+                if (apiLog != null && apiLog.Parameter != null)
                 {
-                    modelList.Parameter.ForEach(s =>
+                    apiLog.Parameter.ForEach(s =>
                     {
                         if (s.guid == guid)
                         {
@@ -174,7 +174,7 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
         {
             // A fresh timestamp and a fresh GUID nonce go into each request, so no two signed
             // requests are identical.
-            var timestamp = Api.Common.Common.ConvertTimeStamp(DateTime.Now).ToString(); ;
+            var timestamp = Api.Common.Common.ConvertTimeStamp(DateTime.Now).ToString();
 
             //组装系统参数
             IDictionary<string, object> sysParams = new Dictionary<string, object>

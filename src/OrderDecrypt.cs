@@ -19,7 +19,7 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
     public class OrderDecrypt
     {
         private readonly ApiInfo _apiInfo;
-        private readonly ApiEncryptClient _apiClientEncrypt;
+        private readonly ApiEncryptClient _apiEncryptClient;
         public OrderDecrypt(DataTable dtKSCust)
         {
             KS2_SafeLog safeDal = new KS2_SafeLog();
@@ -32,12 +32,12 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
             // When several rows match, the one with the longest trimmed AppKey is used. Blank keys
             // therefore lose to filled ones.
             _apiInfo = new Common.Common().GetApiInfo(dtCust.AsEnumerable().OrderByDescending(x => ConvertService.ConvertToString(x["AppKey"]).Trim().Length).FirstOrDefault()["KSCustomer_ID"].ToString());
-            _apiClientEncrypt = new ApiEncryptClient(_apiInfo);
+            _apiEncryptClient = new ApiEncryptClient(_apiInfo);
         }
         public OrderDecrypt(string ksCustomer_ID)
         {
             _apiInfo = new Common.Common().GetApiInfo(ksCustomer_ID);
-            _apiClientEncrypt = new ApiEncryptClient(_apiInfo);
+            _apiEncryptClient = new ApiEncryptClient(_apiInfo);
         }
         /// <summary>
         /// Builds credentials directly without any lookup. Nothing is checked here.
@@ -45,7 +45,7 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
         public OrderDecrypt(string AppId, string AppSecret, string SellerNo)
         {
             _apiInfo = new ApiInfo { AppKey = AppId, AppSecret = AppSecret, SellerNo = SellerNo };
-            _apiClientEncrypt = new ApiEncryptClient(_apiInfo);
+            _apiEncryptClient = new ApiEncryptClient(_apiInfo);
         }
         /// <summary>
         /// 批量解密
@@ -56,16 +56,16 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
         {
             try
             {
-                var result = _apiClientEncrypt.BatchDecrypt(orderInfos, guid);
+                var result = _apiEncryptClient.BatchDecrypt(orderInfos, guid);
                 // BatchDecrypt returns null on failure. In that case the original ciphertext is
                 // kept.
                 if (string.IsNullOrWhiteSpace(ConvertService.ConvertToString(result)))
                     return orderInfos;
 
-                var modelList = SingleInstanceVariable.ApiLogs.FirstOrDefault(s => s.ID == SingleInstanceVariable.ApiGuID);
-                if (modelList != null && modelList.Parameter != null)
+                var apiLog = SingleInstanceVariable.ApiLogs.FirstOrDefault(s => s.ID == SingleInstanceVariable.ApiGuID);
+                if (apiLog != null && apiLog.Parameter != null)
                 {
-                    modelList.Parameter.ForEach(s =>
+                    apiLog.Parameter.ForEach(s =>
                     {
                         if (s.guid == guid)
                         {
@@ -92,7 +92,7 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
         {
             try
             {
-                var result = _apiClientEncrypt.BatchIndex(orderChannel, orderSensitiveInfos);
+                var result = _apiEncryptClient.BatchIndex(orderChannel, orderSensitiveInfos);
                 return string.IsNullOrWhiteSpace(ConvertService.ConvertToString(result)) ? orderSensitiveInfos : SetSearchValue(orderSensitiveInfos, result);
             }
             catch (Exception ex)
