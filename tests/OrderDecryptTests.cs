@@ -15,8 +15,8 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary>
-    /// The jobs through OrderDecrypt, against the platform's stand-in on a free loopback port and
-    /// a temporary store made from src/schema.sql.
+    /// Decryption, search indexes and the store lookup through OrderDecrypt, against the
+    /// platform's stand-in on a free loopback port and a temporary store made from src/schema.sql.
     /// </summary>
     public class OrderDecryptTests : IDisposable
     {
